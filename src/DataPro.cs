@@ -56,6 +56,17 @@ namespace Selnotec.Card
 			return inputString;
 		}
 
+		/// <summary>
+		/// 3DES解密配置文件中的连接字符串；其解密算法不随本库发布，调用方应通过构造函数传入连接字符串
+		/// </summary>
+		/// <param name="inputString"></param>
+		/// <param name="encoding"></param>
+		/// <returns></returns>
+		internal static string Decrypt3DES(string inputString, System.Text.Encoding encoding)
+		{
+			throw new NotSupportedException("The 3DES decoder of the config file's connection strings is not part of this library: pass the connection string to the constructor.");
+		}
+
 		private static Byte[] getIV(int Digit)
 		{
 			string ivKey = DESIVKey;

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 
 using Microsoft.ApplicationBlocks.Data;
 
-using Selnotec.ERP.Common.Security;
 using System.Configuration;
 using Selnotec.Card.DTO;
 
