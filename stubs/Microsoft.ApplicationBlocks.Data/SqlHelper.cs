@@ -68,10 +68,7 @@ namespace Microsoft.ApplicationBlocks.Data
 		/// </summary>
 		public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
 		{
-			using (SqlConnection connection = Open(connectionString))
-			{
-				return ExecuteNonQuery(connection, null, commandType, commandText, commandParameters);
-			}
+			return Execute(connectionString, commandType, commandText, commandParameters, command => command.ExecuteNonQuery());
 		}
 
 		/// <summary>
@@ -79,15 +76,7 @@ namespace Microsoft.ApplicationBlocks.Data
 		/// </summary>
 		public static int ExecuteNonQuery(SqlTransaction transaction, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
 		{
-			return ExecuteNonQuery(transaction.Connection, transaction, commandType, commandText, commandParameters);
-		}
-
-		private static int ExecuteNonQuery(SqlConnection connection, SqlTransaction transaction, CommandType commandType, string commandText, SqlParameter[] commandParameters)
-		{
-			SqlCommand command = PrepareCommand(connection, transaction, commandType, commandText, commandParameters);
-			int rows = command.ExecuteNonQuery();
-			command.Parameters.Clear();
-			return rows;
+			return Execute(transaction.Connection, transaction, commandType, commandText, commandParameters, command => command.ExecuteNonQuery());
 		}
 
 		/// <summary>
@@ -95,13 +84,7 @@ namespace Microsoft.ApplicationBlocks.Data
 		/// </summary>
 		public static object ExecuteScalar(string connectionString, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
 		{
-			using (SqlConnection connection = Open(connectionString))
-			{
-				SqlCommand command = PrepareCommand(connection, null, commandType, commandText, commandParameters);
-				object value = command.ExecuteScalar();
-				command.Parameters.Clear();
-				return value;
-			}
+			return Execute(connectionString, commandType, commandText, commandParameters, command => command.ExecuteScalar());
 		}
 
 		/// <summary>
@@ -109,14 +92,28 @@ namespace Microsoft.ApplicationBlocks.Data
 		/// </summary>
 		public static DataSet ExecuteDataset(string connectionString, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
 		{
-			using (SqlConnection connection = Open(connectionString))
+			return Execute(connectionString, commandType, commandText, commandParameters, command =>
 			{
-				SqlCommand command = PrepareCommand(connection, null, commandType, commandText, commandParameters);
 				DataSet ds = new DataSet();
 				new SqlDataAdapter(command).Fill(ds);
-				command.Parameters.Clear();
 				return ds;
+			});
+		}
+
+		private static T Execute<T>(string connectionString, CommandType commandType, string commandText, SqlParameter[] commandParameters, Func<SqlCommand, T> run)
+		{
+			using (SqlConnection connection = Open(connectionString))
+			{
+				return Execute(connection, null, commandType, commandText, commandParameters, run);
 			}
+		}
+
+		private static T Execute<T>(SqlConnection connection, SqlTransaction transaction, CommandType commandType, string commandText, SqlParameter[] commandParameters, Func<SqlCommand, T> run)
+		{
+			SqlCommand command = PrepareCommand(connection, transaction, commandType, commandText, commandParameters);
+			T result = run(command);
+			command.Parameters.Clear();
+			return result;
 		}
 		#endregion
 	}
