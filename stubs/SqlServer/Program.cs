@@ -16,7 +16,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using Npgsql;
-using NpgsqlTypes;
 
 namespace SqlServer
 {
@@ -77,11 +76,10 @@ order by ord";
 		{
 			try
 			{
-				byte type, status;
-				for (byte[] data = Read(out type, out status); data != null; data = Read(out type, out status))
+				byte type;
+				for (byte[] data = Read(out type); data != null; data = Read(out type))
 				{
 					TdsWriter w = new TdsWriter();
-					if ((status & 0x08) != 0) w.EnvChange(18, new byte[0], new byte[0]);
 					bool open = true;
 					switch (type)
 					{
@@ -90,14 +88,13 @@ order by ord";
 						case 0x01: Execute(w, Encoding.Unicode.GetString(data, BitConverter.ToInt32(data, 0), data.Length - BitConverter.ToInt32(data, 0)), new List<RpcParam>(), 0xFD); break;
 						case 0x03: Rpc(new TdsReader(data), w); break;
 						case 0x0E: Transaction(new TdsReader(data), w); break;
-						case 0x06: w.Done(0xFD, 0x0020, 0, 0); break;
 						default: throw new InvalidDataException("packet type " + type + " is not supported");
 					}
 					Send(w.ToArray());
 					if (!open) break;
 				}
 			}
-			catch (Exception e) when (e is IOException || e is InvalidDataException || e is SocketException)
+			catch (Exception e)
 			{
 				Console.Error.WriteLine(e.Message);
 			}
@@ -109,17 +106,15 @@ order by ord";
 		}
 
 		#region 包
-		private byte[] Read(out byte type, out byte status)
+		private byte[] Read(out byte type)
 		{
 			MemoryStream ms = new MemoryStream();
 			byte[] header = new byte[8];
 			type = 0;
-			status = 0;
 			do
 			{
 				if (!ReadFully(header)) return null;
 				type = header[0];
-				status |= header[1];
 				byte[] body = new byte[((header[2] << 8) | header[3]) - 8];
 				if (!ReadFully(body)) return null;
 				ms.Write(body, 0, body.Length);

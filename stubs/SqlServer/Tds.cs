@@ -103,8 +103,7 @@ namespace SqlServer
 						p.Type = max == 8 ? NpgsqlDbType.Bigint : max == 4 ? NpgsqlDbType.Integer : NpgsqlDbType.Smallint;
 						byte len = Byte();
 						long v = (long)Unsigned(len);
-						if (len == 1) p.Value = (short)v;
-						else if (len == 2) p.Value = (short)v;
+						if (len == 1 || len == 2) p.Value = (short)v;
 						else if (len == 4) p.Value = (int)v;
 						else if (len == 8) p.Value = v;
 						break;
@@ -227,7 +226,6 @@ namespace SqlServer
 				else if (t == typeof(int)) { c.Type = 0x26; c.Length = 4; }
 				else if (t == typeof(long)) { c.Type = 0x26; c.Length = 8; }
 				else if (t == typeof(bool)) { c.Type = 0x68; c.Length = 1; }
-				else if (t == typeof(double) || t == typeof(float)) { c.Type = 0x6D; c.Length = 8; }
 				else if (t == typeof(DateTime)) { c.Type = 0x6F; c.Length = 8; }
 				else if (t == typeof(decimal))
 				{
@@ -409,9 +407,6 @@ namespace SqlServer
 					break;
 				case 0x68:
 					Byte((bool)v ? (byte)1 : (byte)0);
-					break;
-				case 0x6D:
-					Bytes(BitConverter.GetBytes(Convert.ToDouble(v)));
 					break;
 				case 0x6F:
 					DateTime d = (DateTime)v;
