@@ -97,7 +97,7 @@ namespace Selnotec.Card
 				System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider();
 				rng.GetBytes(randomBytes);
 				double rd = (BitConverter.ToUInt64(randomBytes, 0) >> 11) / 9007199254740992.0;
-				pw = "000000000000"+Convert.ToInt64(rd*Math.Pow(10,pwDigit));
+				pw = "0000000000000000000"+Convert.ToUInt64(rd*Math.Pow(10,pwDigit));
 				pw = pw.Substring(pw.Length-pwDigit , pwDigit);
 
 			}			

@@ -804,7 +804,7 @@ namespace Selnotec.Card
                     {
                         existProduct = true ;
                         mustBuyTotalSum = mustBuyTotalSum + buyProducts.ProductTotalMoney;
-                        mustProduct.Add(buyProducts.ProductCode, buyProducts.ProductTotalMoney);
+                        mustProduct[buyProducts.ProductCode] = (mustProduct.ContainsKey(buyProducts.ProductCode) ? mustProduct[buyProducts.ProductCode] : 0) + buyProducts.ProductTotalMoney;
                     }
                     if (!existProduct)
                     {
@@ -814,7 +814,7 @@ namespace Selnotec.Card
                             {
                                 existProduct = true ;
                                 mustBuyTotalSum = mustBuyTotalSum + buyProducts.ProductTotalMoney;
-                                mustProduct.Add(buyProducts.ProductCode, buyProducts.ProductTotalMoney);
+                                mustProduct[buyProducts.ProductCode] = (mustProduct.ContainsKey(buyProducts.ProductCode) ? mustProduct[buyProducts.ProductCode] : 0) + buyProducts.ProductTotalMoney;
                                 break;
                             }
                         }
@@ -860,7 +860,10 @@ namespace Selnotec.Card
                 {
                     if (replaceMoneyList.ContainsKey(dto.ProductCode))
                     {
-                        dto.ReplaceMoney = replaceMoneyList[dto.ProductCode];
+                        //同一商品的多行按金额分摊，最后一行取余数
+                        dto.ReplaceMoney = dto.ProductTotalMoney >= mustProduct[dto.ProductCode] ? replaceMoneyList[dto.ProductCode] : Math.Round(replaceMoneyList[dto.ProductCode] * dto.ProductTotalMoney / mustProduct[dto.ProductCode], 2);
+                        replaceMoneyList[dto.ProductCode] -= dto.ReplaceMoney;
+                        mustProduct[dto.ProductCode] -= dto.ProductTotalMoney;
                     }
                 }
             }
@@ -910,6 +913,15 @@ namespace Selnotec.Card
         public EnumResult Validate(string id, string password, int customerId, bool hasExp, bool hasSpe, bool hasLimit, decimal shoppingSum)
         {
             int result = dal.Validate(id, password, customerId, hasExp, hasSpe, shoppingSum);
+            if (result == 1 && hasLimit)
+            {
+                cardID = id;
+                View();
+                if (!allowLimit)
+                {
+                    return EnumResult.LimitForbid;
+                }
+            }
             return (EnumResult)Enum.Parse(typeof(EnumResult), result.ToString());
         }
 
@@ -926,6 +938,11 @@ namespace Selnotec.Card
                 if (!ValidateGiftCardForProduct(id, buyProductsList, out totalReplaceMoney))
                 {
                     return EnumResult.NotContainMustProduct;
+                }
+                if (hasLimit && !allowLimit)  //ValidateGiftCardForProduct已读出此卡
+                {
+                    totalReplaceMoney = 0;
+                    return EnumResult.LimitForbid;
                 }
             }
             return (EnumResult)Enum.Parse(typeof(EnumResult), result.ToString());

@@ -167,7 +167,7 @@ namespace Selnotec.Card.DAL
 		internal int Fill(string cardID, decimal fillMoney, string deptId, int usageId, DateTime newDate, GiftCardLogInfo log)
 		{
 			sql = "ProcGiftCardFillNew";
-			SqlParameter returnValues = new SqlParameter("@rs", DbType.Int32);
+			SqlParameter returnValues = new SqlParameter("@rs", SqlDbType.Int);
 			returnValues.Direction = ParameterDirection.InputOutput;		//设置为output参数，但用法却是input/output
 			SqlParameter[] pList =
 			{

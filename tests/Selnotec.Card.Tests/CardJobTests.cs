@@ -43,7 +43,9 @@ namespace Selnotec.Card.Tests
 			string id = Db.Card(null);
 			Assert.Equal(GiftCard.EnumResult.Succ, card.Validate(id, Db.Pass));
 			Assert.Equal(GiftCard.EnumResult.Succ, card.Validate(id, Db.Pass, 7, false, false, 100m));
-			Assert.Equal(GiftCard.EnumResult.Succ, card.Validate(id, Db.Pass, 7, false, false, true, 100m));
+			Assert.Equal(GiftCard.EnumResult.Succ, card.Validate(id, Db.Pass, 7, false, false, false, 100m));
+			Assert.Equal(GiftCard.EnumResult.LimitForbid, card.Validate(id, Db.Pass, 7, false, false, true, 100m));
+			Assert.Equal(GiftCard.EnumResult.Succ, card.Validate(Db.Card(null, "AllowLimit", true), Db.Pass, 7, false, false, true, 100m));
 			Assert.Equal(GiftCard.EnumResult.PassError, card.Validate(id, "wrong"));
 		}
 

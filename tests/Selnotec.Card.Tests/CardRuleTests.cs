@@ -88,6 +88,15 @@ namespace Selnotec.Card.Tests
 			Assert.Equal(80m, replace);
 			Assert.Equal(new[] { 40m, 24m, 16m, 0m }, cart.Select(p => p.ReplaceMoney));
 			Assert.Equal("P3", cart[2].ProductCode);
+			Assert.Equal(GiftCard.EnumResult.LimitForbid, card.Validate(id, Db.Pass, 7, false, false, true, 140m, cart, out replace));
+
+			List<ProductOrPCIDDTO> twice = new List<ProductOrPCIDDTO>
+			{
+				new ProductOrPCIDDTO { ProductCode = "P1", PCID = new List<string>(), ProductTotalMoney = 30m },
+				new ProductOrPCIDDTO { ProductCode = "P1", PCID = new List<string>(), ProductTotalMoney = 10m }
+			};
+			Assert.True(card.ValidateGiftCardForProduct(id, twice, out replace));
+			Assert.Equal(new[] { 30m, 10m }, twice.Select(p => p.ReplaceMoney));
 
 			List<ProductOrPCIDDTO> other = new List<ProductOrPCIDDTO> { cart[3] };
 			Assert.Equal(GiftCard.EnumResult.NotContainMustProduct, card.Validate(id, Db.Pass, other, out replace));

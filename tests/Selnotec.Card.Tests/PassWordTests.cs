@@ -12,6 +12,7 @@ namespace Selnotec.Card.Tests
 		{
 			string pw = PassWord.CreateNewPassword(8);
 			Assert.Matches("^[0-9]{8}$", pw);
+			for (int i = 0; i < 200; i++) Assert.Matches("^[0-9]{19}$", PassWord.CreateNewPassword(19));
 			Assert.Equal("", PassWord.CreateNewPassword(20));
 		}
 
