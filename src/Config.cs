@@ -15,7 +15,7 @@ namespace Selnotec.Card
 			{
 				return newPW;
 			}
-			if (Config.IsEven(CardID))
+			if (Config.IsOdd(CardID))
 			{
 				accessPW = Config.StrReverse(accessPW);
 			}
@@ -37,7 +37,7 @@ namespace Selnotec.Card
 		#endregion
 
 		#region StringHander
-		private static bool IsEven(string str)
+		private static bool IsOdd(string str)
 		{
 			bool re = true;
 			if (str == null || str == "")
