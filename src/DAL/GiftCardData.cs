@@ -295,8 +295,8 @@ namespace Selnotec.Card.DAL
 						sql = "Insert Into GiftCardForProduct Values(@CardBatchID,@ProductOrPCID,@KindFlag)";
 						result += SqlHelper.ExecuteNonQuery(sqlTran, CommandType.Text, sql,
 							new SqlParameter("@CardBatchID", cardBatchID ?? string.Empty),
-							new SqlParameter("@ProductOrPCID", (object)productOrpcid.ProductCodeOrPCID ?? string.Empty),
-							new SqlParameter("@KindFlag", (object)productOrpcid.KindFlag));
+							new SqlParameter("@ProductOrPCID", productOrpcid.ProductCodeOrPCID ?? string.Empty),
+							new SqlParameter("@KindFlag", productOrpcid.KindFlag));
 					}
 					sqlTran.Commit();
 				}
